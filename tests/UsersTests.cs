@@ -66,6 +66,14 @@ namespace PeldaLin.IEDP.UserAdmin.Tests
             Assert.False(Users.IsHasAccount("2", "zhang"));
         }
 
+        private static void AddParameter(DbCommand command, string name, object value)
+        {
+            DbParameter parameter = command.CreateParameter();
+            parameter.ParameterName = name;
+            parameter.Value = value;
+            command.Parameters.Add(parameter);
+        }
+
         [Fact]
         public void IsLoginReadsTheLoginFlag()
         {
@@ -78,13 +86,8 @@ namespace PeldaLin.IEDP.UserAdmin.Tests
                 connection.Open();
                 DbCommand command = connection.CreateCommand();
                 command.CommandText = "update IEDP_Users set login = @login where ID = @id";
-                foreach (var value in new[] { Tuple.Create("@login", (object)"Y"), Tuple.Create("@id", (object)2) })
-                {
-                    DbParameter parameter = command.CreateParameter();
-                    parameter.ParameterName = value.Item1;
-                    parameter.Value = value.Item2;
-                    command.Parameters.Add(parameter);
-                }
+                AddParameter(command, "@login", "Y");
+                AddParameter(command, "@id", 2);
                 command.ExecuteNonQuery();
             }
             Assert.True(Users.IsLogin("2"));
