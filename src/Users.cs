@@ -210,6 +210,7 @@ namespace PeldaLin.IEDP.UserAdmin
             }
             catch
             {
+                userInfo = new UserInfo();
             }
             return userInfo;
         }
@@ -277,9 +278,10 @@ namespace PeldaLin.IEDP.UserAdmin
         public static UserInfo GetCurrentUserInfoFromReg()
         {
             UserInfo userInfo = new UserInfo();
+            RegistryKey Key = null;
             try
             {
-                RegistryKey Key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(RegistryKey);
+                Key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(RegistryKey);
 
                 if (Key != null)
                 {
@@ -294,6 +296,9 @@ namespace PeldaLin.IEDP.UserAdmin
             }
             catch (Exception)
             {
+                if (Key != null)
+                    Key.Close();
+                userInfo = new UserInfo();
             }
             return userInfo;
         }
