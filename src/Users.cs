@@ -321,13 +321,10 @@ namespace PeldaLin.IEDP.UserAdmin
         /// </summary>
         public static string Encrypt(string cleanString, string salt)
         {
-            String algorithm = "unicode";
-            Byte[] clearValue, saltedCleanValue;
-            System.Text.Encoding encoder = System.Text.Encoding.GetEncoding(algorithm);
-            clearValue = encoder.GetBytes(salt.ToLower().Trim() + cleanString.Trim());
+            Encoding encoder = Encoding.GetEncoding("unicode");
+            Byte[] clearValue = encoder.GetBytes(salt.ToLower().Trim() + cleanString.Trim());
 
-            Byte[] hashedBytes = ((System.Security.Cryptography.HashAlgorithm)
-                    System.Security.Cryptography.CryptoConfig.CreateFromName("MD5")).ComputeHash(clearValue);
+            Byte[] hashedBytes = ((HashAlgorithm)CryptoConfig.CreateFromName("MD5")).ComputeHash(clearValue);
             return BitConverter.ToString(hashedBytes);
         }
     }
