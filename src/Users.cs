@@ -307,13 +307,11 @@ namespace PeldaLin.IEDP.UserAdmin
         /// </summary>
         public static string CreateSalt()
         {
-            Byte[] SaltBytes;
-            SaltBytes = new Byte[8];
-            RNGCryptoServiceProvider rng1;
-            rng1 = new RNGCryptoServiceProvider();
-            rng1.GetBytes(SaltBytes);
+            Byte[] SaltBytes = new Byte[8];
+            RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider();
+            rng.GetBytes(SaltBytes);
 
-            return System.Convert.ToBase64String(SaltBytes);
+            return Convert.ToBase64String(SaltBytes);
         }
 
         /// <summary>
