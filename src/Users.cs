@@ -185,12 +185,12 @@ namespace PeldaLin.IEDP.UserAdmin
             return userID;
         }
 
-        public static UserInfo GetUserInfo(string m_Ticket)
+        public static UserInfo GetUserInfo(string ticket)
         {
             UserInfo userInfo = new UserInfo();
             try
             {
-                string GetTicketSql = "select * from IEDP_Users where ID = " + SqlId(m_Ticket) + " ";
+                string GetTicketSql = "select * from IEDP_Users where ID = " + SqlId(ticket) + " ";
 
                 DataSet UserDs = Singleton<DataProviderService>.Instance.QueryData(GetTicketSql);
                 if (UserDs.Tables.Count > 0)
