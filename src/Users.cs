@@ -90,7 +90,7 @@ namespace PeldaLin.IEDP.UserAdmin
         }
 
         /// <summary>
-        /// /判断用户是否在线
+        /// 判断用户是否在线
         /// </summary>
         public static bool IsLogin(string UserID)
         {
@@ -281,7 +281,7 @@ namespace PeldaLin.IEDP.UserAdmin
             RegistryKey Key = null;
             try
             {
-                Key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(RegistryKey);
+                Key = Registry.CurrentUser.OpenSubKey(RegistryKey);
 
                 if (Key != null)
                 {
